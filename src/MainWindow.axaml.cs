@@ -43,6 +43,7 @@ public partial class MainWindow : Window
     {
         var config = MeshConfig.LoadEmbedded();
         _agent = new MeshAgent(config);
+        _agent.LogMessage += Console.WriteLine;
 
         _agent.StateChanged += (state) =>
         {

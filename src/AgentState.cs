@@ -1,0 +1,10 @@
+namespace AlveNex;
+
+public enum AgentState
+{
+    Connecting,
+    Connected,
+    HelpRequested,
+    TechConnected,
+    Error
+}
