@@ -504,7 +504,7 @@ internal sealed class FileTransferManagerMac : IDisposable
     }
 
     // Embolcalla un frame intern en un wrapper cmd=0x1B.
-    private static byte[] WrapCmd27(byte[] inner)
+    internal static byte[] WrapCmd27(byte[] inner)
     {
         // The wrapper has its own 8-byte header: cmd 0x1B, header length 8, then the inner frame
         // length as u32. The receiving side expects chunks inside this wrapper.
