@@ -101,6 +101,7 @@ public class MeshAgent : IDisposable
         _handshakeDone = true;
         Log("Handshake OK");
         await SendCoreInfoAsync(token);
+        await _ws.SendAsync(Encoding.UTF8.GetBytes(SysInfoCollectorMac.BuildNetInfoPayload()), WebSocketMessageType.Text, true, token);
         Log("CoreInfo enviat — dispositiu registrat");
         RaiseState(AgentState.Connected);
 
