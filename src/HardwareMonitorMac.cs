@@ -39,6 +39,7 @@ public static class HardwareMonitorMac
 
     private static double _rxBps, _txBps;
     private static Dictionary<string, (long rx, long tx)> _prevNet = new();
+    private static Dictionary<string, (double rx, double tx)> _netRates = new();
     private static DateTime _prevNetTime = DateTime.UtcNow;
 
     private static double _tempC;
@@ -76,14 +77,13 @@ public static class HardwareMonitorMac
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
             if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-            // Only interfaces already sampled by UpdateNet are listed. Each one gets the same
-            // totals summed across all non-loopback interfaces, not its own rate.
-            if (_prevNet.TryGetValue(nic.Id, out var prev))
+            // Only interfaces with a rate from UpdateNet are listed, each with its own rate.
+            if (_netRates.TryGetValue(nic.Id, out var rate))
             {
                 net[nic.Name] = new JsonObject
                 {
-                    ["txBps"] = Math.Round(_txBps),
-                    ["rxBps"] = Math.Round(_rxBps)
+                    ["txBps"] = Math.Round(rate.tx),
+                    ["rxBps"] = Math.Round(rate.rx)
                 };
             }
         }
@@ -294,15 +294,16 @@ public static class HardwareMonitorMac
                 var stats = nic.GetIPv4Statistics();
                 var rx = stats.BytesReceived;
                 var tx = stats.BytesSent;
-                totalRx += rx;
-                totalTx += tx;
 
-                // An interface seen for the first time adds its whole counter to the total but
-                // nothing to the previous sum. That can cause a one-off spike.
+                // An interface seen for the first time only sets its baseline; it counts from the
+                // next call on.
                 if (_prevNet.TryGetValue(nic.Id, out var prev))
                 {
+                    totalRx += rx;
+                    totalTx += tx;
                     prevRx += prev.rx;
                     prevTx += prev.tx;
+                    _netRates[nic.Id] = (Math.Max(0, (rx - prev.rx) / elapsed), Math.Max(0, (tx - prev.tx) / elapsed));
                 }
                 _prevNet[nic.Id] = (rx, tx);
             }
