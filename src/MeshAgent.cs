@@ -597,16 +597,18 @@ public class MeshAgent : IDisposable
 
     public void Disconnect()
     {
-        _cts.Cancel();
-        _ = Task.Run(async () =>
+        // The close frame goes out after any send already queued (such as the withdrawn help)
+        // and before the cancel, which aborts the socket under the pending receive.
+        Task.Run(async () =>
         {
             try
             {
                 if (_ws?.State == WebSocketState.Open)
-                    await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+                    await _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
             }
             catch { }
-        });
+        }).Wait(TimeSpan.FromSeconds(2));
+        _cts.Cancel();
     }
 
     public void Dispose()
