@@ -53,12 +53,16 @@ app.Map("/agent.ashx", async (HttpContext context) =>
     await SendAsync(ws, [0x00, 0x04]);
 
     agent = ws;
-    while (ws.State == WebSocketState.Open)
+    try
     {
-        var (type, data) = await ReceiveAsync(ws);
-        if (type == WebSocketMessageType.Close) break;
-        Console.WriteLine("agent: " + Encoding.UTF8.GetString(data));
+        while (ws.State == WebSocketState.Open)
+        {
+            var (type, data) = await ReceiveAsync(ws);
+            if (type == WebSocketMessageType.Close) break;
+            Console.WriteLine("agent: " + Encoding.UTF8.GetString(data));
+        }
     }
+    catch (WebSocketException) { }
     Console.WriteLine("agent desconnectat");
 });
 
@@ -103,10 +107,13 @@ void PrintCommand(byte[] data)
 
 await app.StartAsync();
 Console.WriteLine($"meshserver: escoltant a https://localhost:{port}, ServerID {Convert.ToHexString(certHash)}");
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; app.StopAsync().Wait(); Environment.Exit(0); };
-string? input;
-while ((input = await Task.Run(Console.ReadLine)) != null)
+// Ctrl+C atura el servidor (ApplicationStopping); el final de l'entrada també
+var stopping = new TaskCompletionSource();
+app.Lifetime.ApplicationStopping.Register(() => stopping.TrySetResult());
+while (true)
 {
+    var read = Task.Run(Console.ReadLine);
+    if (await Task.WhenAny(read, stopping.Task) != read || read.Result is not { } input) break;
     try
     {
         if (input.StartsWith('{') && agent is { State: WebSocketState.Open } a)
