@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -29,7 +28,7 @@ public class DesktopStreamerMac : IDisposable
     [DllImport(CG)] private static extern nint CGEventCreateMouseEvent(nint source, uint type, CGPoint pos, uint button);
     [DllImport(CG)] private static extern nint CGEventCreateKeyboardEvent(nint source, ushort keyCode, bool keyDown);
     [DllImport(CG)] private static extern nint CGEventCreateScrollWheelEvent2(nint source, uint units, uint wheelCount, int wheel1, int wheel2, int wheel3);
-    [DllImport(CG)] private static extern void CGEventKeyboardSetUnicodeString(nint evt, nuint length, char[] text);
+    [DllImport(CG, CharSet = CharSet.Unicode)] private static extern void CGEventKeyboardSetUnicodeString(nint evt, nuint length, char[] text);
     [DllImport(CG)] private static extern void CGEventSetIntegerValueField(nint evt, uint field, long value);
     [DllImport(CG)] private static extern void CGEventPost(uint tap, nint evt);
     [DllImport(CF)] private static extern void CFRelease(nint obj);
