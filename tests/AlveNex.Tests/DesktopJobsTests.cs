@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AlveNex.Tests;
 
-/// <summary>La sessió d'ajuda (jobs.md 8 i 9) pel tunnel d'escriptori, amb els dos substituts.</summary>
+/// <summary>La sessió d'ajuda (jobs.md 8, 9 i 10) pel tunnel d'escriptori, amb els dos substituts.</summary>
 public class DesktopJobsTests
 {
     internal static byte[] Command(int cmd, params byte[][] parts)
@@ -73,5 +73,25 @@ public class DesktopJobsTests
         }
         Directory.Delete(inDir, true);
         Directory.Delete(Path.GetDirectoryName(clipFile)!, true);
+    }
+
+    [Fact]
+    public async Task Job10_ClosingTheWindowWithdrawsHelpStopsStreamerAndClosesConnection()
+    {
+        var (server, agent) = await StartHelpSessionAsync();
+        using (server)
+        using (agent)
+        {
+            server.WaitFor(l => l.StartsWith("relay cmd 7 "));
+            // El que fa MainWindow.OnClosing
+            agent.RequestCancelHelp();
+            agent.Disconnect();
+            // El streamer tanca el tunnel en segon pla: el relay pot tancar abans o després de l'agent
+            server.WaitFor(l => l == "relay: tancat");
+            server.WaitFor(l => l == "agent desconnectat");
+            var output = server.Output.ToList();
+            int withdrawn = output.FindLastIndex(l => l.Contains("\"sessions\"") && l.Contains("\"value\":{}"));
+            Assert.InRange(withdrawn, 0, output.IndexOf("agent desconnectat"));
+        }
     }
 }

@@ -31,6 +31,9 @@ internal sealed class MeshServerStandIn : IDisposable
 
     public void Send(string line) => _process.StandardInput.WriteLine(line);
 
+    /// <summary>La sortida fins ara, en ordre.</summary>
+    public string[] Output { get { lock (_lines) return _lines.ToArray(); } }
+
     /// <summary>La línia número skip + 1 de la sortida (des de l'inici) que compleix la condició.</summary>
     public string WaitFor(Func<string, bool> match, int timeoutMs = 20000, int skip = 0)
     {
