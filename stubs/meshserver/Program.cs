@@ -48,7 +48,7 @@ app.Map("/agent.ashx", async (HttpContext context) =>
     string meshId = Convert.ToHexString(cmd3[18..66]);
     int hostLen = (cmd3[70] << 8) | cmd3[71];
     string host = Encoding.UTF8.GetString(cmd3, 72, hostLen);
-    Console.WriteLine($"handshake: signatura {(verified ? "verificada" : "NO verificada")}, MeshID {meshId}, host {host}");
+    Console.WriteLine($"handshake: signatura {(verified ? "verificada" : "NO verificada")}, MeshID {meshId}, host {host}, clau {Convert.ToHexString(SHA384.HashData(agentCert.GetPublicKey()))[..16]}");
     if (!verified) return;
     await SendAsync(ws, [0x00, 0x04]);
 

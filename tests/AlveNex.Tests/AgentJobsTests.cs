@@ -24,8 +24,18 @@ public class AgentJobsTests
     {
         using (var agent = await MeshServerStandIn.ConnectAgentAsync(AgentState.Error)) { }
 
-        using var server = new MeshServerStandIn();
-        using var retried = await MeshServerStandIn.ConnectAgentAsync();
+        MeshAgent retried;
+        string key;
+        using (var server = new MeshServerStandIn())
+        {
+            retried = await MeshServerStandIn.ConnectAgentAsync();
+            key = server.WaitFor(l => l.StartsWith("handshake:")).Split(", clau ")[1];
+        }
+
+        // Una connexió caiguda es refà amb la mateixa clau: el servidor hi veu el mateix dispositiu
+        using (retried)
+        using (var restarted = new MeshServerStandIn())
+            Assert.EndsWith(", clau " + key, restarted.WaitFor(l => l.StartsWith("handshake:"), 30000));
     }
 
     [Fact]

@@ -61,7 +61,7 @@ internal sealed class MeshServerStandIn : IDisposable
     public static async Task<MeshAgent> ConnectAgentAsync(AgentState until = AgentState.Connected)
     {
         var agent = new MeshAgent(MeshConfig.LoadEmbedded());
-        var reached = new TaskCompletionSource();
+        var reached = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         agent.StateChanged += s => { if (s == until) reached.TrySetResult(); };
         await agent.ConnectAsync();
         await reached.Task.WaitAsync(TimeSpan.FromSeconds(40));
