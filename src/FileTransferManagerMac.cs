@@ -287,6 +287,7 @@ internal sealed class FileTransferManagerMac : IDisposable
             catch { }
         }
         if (entries.Count == 0) return;
+        if (entries.Count > 255) entries.RemoveRange(255, entries.Count - 255);
 
         var nameBytess = entries.Select(e => System.Text.Encoding.UTF8.GetBytes(e.name)).ToList();
         int bodySize = 2; // count + reserved
@@ -294,9 +295,8 @@ internal sealed class FileTransferManagerMac : IDisposable
         int totalSize = 4 + bodySize; // outer header + body
         var frame = new byte[totalSize];
         frame[0] = 0x00; frame[1] = 0x73;
-        // The length field is 16 bits, so a frame over 65535 bytes would wrap. The count byte is
-        // capped at 255 while every entry is still written, so with over 255 entries the count and
-        // the body no longer agree.
+        // The count byte holds at most 255 entries, so only the first 255 files are announced. The
+        // length field is 16 bits, so a frame over 65535 bytes goes inside a cmd 27 wrapper.
         frame[2] = (byte)((totalSize >> 8) & 0xFF);
         frame[3] = (byte)(totalSize & 0xFF);
         frame[4] = (byte)Math.Min(entries.Count, 255);
@@ -312,7 +312,7 @@ internal sealed class FileTransferManagerMac : IDisposable
             off += nl;
             W64(frame, off, (ulong)entries[i].size); off += 8;
         }
-        try { await _send(frame, ct); } catch { }
+        try { await _send(totalSize > 0xFFFF ? WrapCmd27(frame) : frame, ct); } catch { }
     }
 
     // ─────────────────────────────────────────────────────────────────
@@ -432,7 +432,8 @@ internal sealed class FileTransferManagerMac : IDisposable
                 while (true)
                 {
                     // The window counts bytes across all files of the transfer: SentBytes
-                    // accumulates every file, and AckedPerFile sums the highest ack seen per file.
+                    // accumulates every file, and AckedPerFile sums the highest ack seen per file
+                    // (the whole length for a file already sent).
                     // With 256 KB chunks and a 4 MB limit, at most 16 chunks are unacknowledged
                     // before the sender waits.
                     long allAcked, sent;
@@ -479,6 +480,9 @@ internal sealed class FileTransferManagerMac : IDisposable
                 offset += read;
             }
 
+            // The receiver acks only every 8 chunks, so the tail of a file is never acked; once the
+            // whole file is sent it counts as acked, or the tails of earlier files fill the window.
+            lock (t.Lock) { t.AckedPerFile[fileIndex] = offset; }
             return 0; // OK
         }
         catch (OperationCanceledException)

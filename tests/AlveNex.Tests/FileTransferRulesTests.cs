@@ -60,6 +60,27 @@ public class FileTransferRulesTests
     }
 
     [Fact]
+    public void SeveralRequestedFilesAllEndWhenTheirTailsAreNeverAcked()
+    {
+        // 3 × 1,5 MB: cada fitxer acaba amb menys de 8 chunks, així que el receptor no n'envia cap ack
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var paths = new[] { "a.bin", "b.bin", "c.bin" }.Select(n => Path.Combine(dir, n)).ToArray();
+        foreach (var p in paths) File.WriteAllBytes(p, new byte[1536 * 1024]);
+        using var manager = Manager(paths);
+        var names = paths.Select(p => Encoding.UTF8.GetBytes(Path.GetFileName(p))).ToArray();
+        manager.HandleInit(Command(0x6E, [.. BE(_id, 4), 2, 3, .. names.SelectMany(n => BE((ulong)n.Length, 2).Concat(n))]));
+
+        for (byte file = 0; file < 3; file++)
+        {
+            byte[]? frame;
+            do Assert.True(_sent.TryTake(out frame, 10000), $"sense final del fitxer {file}");
+            while (frame[1] != 0x71);
+            Assert.Equal(Command(0x71, BE(_id, 4), [file, 0, 0, 0, 0, 0]), frame);
+        }
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public void RequestedNameNotOnClipboardCancelsWithProtocolError()
     {
         using var manager = Manager("/tmp/present.txt");
