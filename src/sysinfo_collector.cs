@@ -125,21 +125,21 @@ namespace AlveNex
             if (!string.IsNullOrEmpty(hw.DiskModel))
                 storageArr.Add(new JsonObject {
                     ["Caption"] = hw.DiskModel, ["Model"] = hw.DiskModel,
-                    ["Size"] = hw.DiskSizeGb * 1024L * 1024L * 1024L });
+                    ["Size"] = (long)(hw.DiskSizeGb * 1024L * 1024L * 1024L) });
             if (storageArr.Count > 0) biosObj["storage_devices"] = storageArr;
 
             var windowsObj= new JsonObject {
                 ["osinfo"] = new JsonObject {
                     ["Caption"]        = hw.OsCaption,
                     ["Version"]        = hw.OsVersion,
-                    ["OSArchitecture"] = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64",
+                    ["OSArchitecture"] = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64",
                     ["CSName"]         = Environment.MachineName
                 },
                 ["cpu"] = new JsonArray {
                     new JsonObject {
                         ["Name"] = hw.CpuName,
                         ["NumberOfCores"] = hw.CpuCores.ToString(),
-                        ["NumberOfLogicalProcessors"] = (hw.CpuCores * 2).ToString()
+                        ["NumberOfLogicalProcessors"] = Environment.ProcessorCount.ToString()
                     }
                 },
                 ["memory"] = new JsonArray { 
@@ -199,7 +199,7 @@ namespace AlveNex
                 ["sitProtectActive"]  = false,
                 ["platform"]          = "mac",
                 ["modelIdentifier"]   = hw.ModelIdentifier,
-                ["arch"]              = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64"
+                ["arch"]              = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64"
             };
             
             var data = new JsonObject {
@@ -251,7 +251,7 @@ namespace AlveNex
             long ramMb = 0;
             string gpuName = "";
             string diskModel = "";
-            long diskSizeGb = 0;
+            double diskSizeGb = 0;
 
             try
             {
@@ -344,7 +344,7 @@ namespace AlveNex
                 var mainDrive = DriveInfo.GetDrives().FirstOrDefault(d => d.RootDirectory.FullName == "/" && d.IsReady);
                 
                 if (mainDrive != null)
-                    diskSizeGb = mainDrive.TotalSize / 1024 / 1024 / 1024;
+                    diskSizeGb = mainDrive.TotalSize / 1024.0 / 1024 / 1024;
             }
             catch { }
 
@@ -378,7 +378,7 @@ namespace AlveNex
             string OsCaption, string OsVersion, string OsBuild,
             string Serial, string Model, string ModelIdentifier, bool IsLaptop,
             string CpuName, int CpuCores, long RamTotalMb,
-            string GpuName, string DiskModel, long DiskSizeGb);
+            string GpuName, string DiskModel, double DiskSizeGb);
     }
 
     internal static class JsonElementExtensions

@@ -76,6 +76,7 @@ public class AgentJobsTests
 
         Assert.Equal(Convert.ToHexString(SHA384.HashData(Encoding.UTF8.GetBytes(data.ToJsonString()))).ToLower(), hash);
         Assert.NotNull(data["hardware"]!["windows"]!["osinfo"]);
+        Assert.Equal(Environment.ProcessorCount.ToString(), (string?)data["hardware"]!["windows"]!["cpu"]![0]!["NumberOfLogicalProcessors"]);
         Assert.NotNull(data["hardware"]!["windows"]!["volumes"]);
         Assert.NotNull(data["sit"]);
         Assert.NotNull(data["firewall"]);
