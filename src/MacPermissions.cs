@@ -14,13 +14,16 @@ public static class MacPermissions
 
     // Screen Recording
     [DllImport(CG)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CGPreflightScreenCaptureAccess();
 
     [DllImport(CG)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CGRequestScreenCaptureAccess();
 
     // Accessibility
     [DllImport(AS)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool AXIsProcessTrustedWithOptions(nint options);
 
     /// <summary>

@@ -3,7 +3,7 @@
 #include <stdlib.h>
 #include <string.h>
 
-int AXIsProcessTrustedWithOptions(void *options)
+unsigned char AXIsProcessTrustedWithOptions(void *options)
 {
     (void)options;
     const char *p = getenv("MACOS_STANDIN_PERMISSIONS");

@@ -1,6 +1,7 @@
 /* Substitut de CoreGraphics.framework (macOS) per a Linux: permisos de gravació de pantalla,
  * mida de la pantalla principal (la del display X) i esdeveniments de ratolí i teclat.
  * Els esdeveniments no s'injecten: CGEventPost escriu una línia per esdeveniment a stderr. */
+#include <stdbool.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -27,10 +28,10 @@ static int permissionsGranted(void)
     return p != NULL && strcmp(p, "granted") == 0;
 }
 
-int CGPreflightScreenCaptureAccess(void) { return screenGranted || permissionsGranted(); }
+bool CGPreflightScreenCaptureAccess(void) { return screenGranted || permissionsGranted(); }
 
 /* L'usuari accepta el diàleg del sistema: concedit per a la resta del procés */
-int CGRequestScreenCaptureAccess(void) { screenGranted = 1; return 1; }
+bool CGRequestScreenCaptureAccess(void) { screenGranted = 1; return true; }
 
 uint32_t CGMainDisplayID(void) { return 1; }
 
