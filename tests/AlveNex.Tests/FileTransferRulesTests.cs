@@ -24,6 +24,10 @@ public class FileTransferRulesTests
         return Command(0x6E, BE(_id, 4), [1, 1], BE((ulong)n.Length, 2), n, BE(size, 8));
     }
 
+    private byte[] RequestInit(params string[] names) =>
+        Command(0x6E, [.. BE(_id, 4), 2, (byte)names.Length,
+            .. names.Select(Encoding.UTF8.GetBytes).SelectMany(n => BE((ulong)n.Length, 2).Concat(n))]);
+
     private byte[] Chunk(ulong offset, byte[] bytes) => Command(0x6F, BE(_id, 4), [0], BE(offset, 8), BE((ulong)bytes.Length, 4), bytes);
 
     private void AssertCancelled(byte reason)
@@ -64,11 +68,11 @@ public class FileTransferRulesTests
     {
         // 3 × 1,5 MB: cada fitxer acaba amb menys de 8 chunks, així que el receptor no n'envia cap ack
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var paths = new[] { "a.bin", "b.bin", "c.bin" }.Select(n => Path.Combine(dir, n)).ToArray();
+        var names = new[] { "a.bin", "b.bin", "c.bin" };
+        var paths = names.Select(n => Path.Combine(dir, n)).ToArray();
         foreach (var p in paths) File.WriteAllBytes(p, new byte[1536 * 1024]);
         using var manager = Manager(paths);
-        var names = paths.Select(p => Encoding.UTF8.GetBytes(Path.GetFileName(p))).ToArray();
-        manager.HandleInit(Command(0x6E, [.. BE(_id, 4), 2, 3, .. names.SelectMany(n => BE((ulong)n.Length, 2).Concat(n))]));
+        manager.HandleInit(RequestInit(names));
 
         for (byte file = 0; file < 3; file++)
         {
@@ -84,8 +88,7 @@ public class FileTransferRulesTests
     public void RequestedNameNotOnClipboardCancelsWithProtocolError()
     {
         using var manager = Manager("/tmp/present.txt");
-        var n = Encoding.UTF8.GetBytes("absent.txt");
-        manager.HandleInit(Command(0x6E, BE(_id, 4), [2, 1], BE((ulong)n.Length, 2), n));
+        manager.HandleInit(RequestInit("absent.txt"));
 
         AssertCancelled(3);
     }
