@@ -136,14 +136,14 @@ public class MeshAgent : IDisposable
         await SendBinaryAsync(cmd1, token);
 
         var raw1 = await ReceiveMessageAsync(token);
-        var serverNonce = raw1.Data;
+        var serverCmd1 = raw1.Data;
         Log($"Server Cmd1 rebut: {raw1.Data.Length} bytes, hex: {Convert.ToHexString(raw1.Data[..Math.Min(raw1.Data.Length, 4)])}");
-        if (serverNonce.Length < 2 + 48 + 48)
-            throw new InvalidDataException($"Server Cmd1 massa curt: {serverNonce.Length}");
-        var cmd1rx = (serverNonce[0] << 8) | serverNonce[1];
+        if (serverCmd1.Length < 2 + 48 + 48)
+            throw new InvalidDataException($"Server Cmd1 massa curt: {serverCmd1.Length}");
+        var cmd1rx = (serverCmd1[0] << 8) | serverCmd1[1];
         if (cmd1rx != 0x0001)
             throw new InvalidDataException($"Cmd esperat 0x0001, rebut 0x{cmd1rx:X4}");
-        var serverNonceData = serverNonce[50..98];
+        var serverNonce = serverCmd1[50..98];
 
         // Server Cmd2: payload = [cmd 2B][len 2B][cert DER][signature 384B]
         var raw2 = await ReceiveMessageAsync(token);
@@ -163,13 +163,13 @@ public class MeshAgent : IDisposable
         Log($"Server cert DER: {certLenRaw} bytes");
 
         // Verifica serverTlsCert: SHA384(serverCertDer) == _config.ServerIdBytes()
-        var computedServerTlsCert = SHA384.HashData(serverCertDer);
+        var computedServerID = SHA384.HashData(serverCertDer);
         var expectedServerID = _config.ServerIdBytes();
-        if (!computedServerTlsCert.SequenceEqual(expectedServerID))
+        if (!computedServerID.SequenceEqual(expectedServerID))
         {
             Log($"AVÍS: ServerID no coincideix");
             Log("  Esperat:  " + Convert.ToHexString(expectedServerID).ToLower());
-            Log("  Rebut:    " + Convert.ToHexString(computedServerTlsCert).ToLower());
+            Log("  Rebut:    " + Convert.ToHexString(computedServerID).ToLower());
             throw new InvalidDataException("ServerID no coincideix");
         }
         else
@@ -179,7 +179,7 @@ public class MeshAgent : IDisposable
 
         // Verifica signatura RSA del servidor (SHA384 + Pkcs1)
         // MeshCentral signa: tlsCertificate(48B) + clientNonce(48B) + serverNonce(48B)
-        byte[] fullMsg = [.. serverID, .. agentNonce, .. serverNonceData];
+        byte[] fullMsg = [.. serverID, .. agentNonce, .. serverNonce];
         using var serverCert = new X509Certificate2(serverCertDer);
         using var serverRsa = serverCert.GetRSAPublicKey()!;
         if (!serverRsa.VerifyData(fullMsg, serverSig, HashAlgorithmName.SHA384, RSASignaturePadding.Pkcs1))
@@ -191,7 +191,7 @@ public class MeshAgent : IDisposable
             Log("Signatura servidor OK");
 
         // Calcula X = SHA384(serverID + serverNonce + agentNonce) — el que signa l'agent
-        byte[] dataToSign = [.. serverID, .. serverNonceData, .. agentNonce];
+        byte[] dataToSign = [.. serverID, .. serverNonce, .. agentNonce];
         var agentSig = _rsa!.SignData(dataToSign, HashAlgorithmName.SHA384, RSASignaturePadding.Pkcs1);
 
         var cmd2 = BuildCmd2(_agentCert!.RawData, agentSig);
@@ -255,7 +255,7 @@ public class MeshAgent : IDisposable
     // ---- CoreInfo i connexió ----
     private async Task SendCoreInfoAsync(CancellationToken token)
     {
-        var userJson  = Environment.MachineName + "\\" + Environment.UserName;
+        var userName = Environment.MachineName + "\\" + Environment.UserName;
         var osDesc = GetOsDescription();
         var msg = new
         {
@@ -264,7 +264,7 @@ public class MeshAgent : IDisposable
             caps     = 13,
             domain   = false,
             meshid   = _config.MeshId,
-            users    = new[] { userJson },
+            users    = new[] { userName },
             osdesc   = osDesc
         };
         await SendJsonAsync(msg, token);
