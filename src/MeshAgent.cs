@@ -65,7 +65,7 @@ public class MeshAgent : IDisposable
                     RaiseState(AgentState.Error);
                     break;
                 }
-                await Task.Delay(500 * 10, token).ConfigureAwait(false); // 5s
+                await Task.Delay(5000, token).ConfigureAwait(false);
             }
         }
     }
@@ -77,7 +77,7 @@ public class MeshAgent : IDisposable
         {
             _rsa?.Dispose();
             _rsa = RSA.Create(3072);
-            var req = new CertificateRequest($"CN=MeshAgent", _rsa, HashAlgorithmName.SHA384, RSASignaturePadding.Pkcs1);
+            var req = new CertificateRequest("CN=MeshAgent", _rsa, HashAlgorithmName.SHA384, RSASignaturePadding.Pkcs1);
             _agentCert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
         }
 
@@ -167,7 +167,7 @@ public class MeshAgent : IDisposable
         var expectedServerID = _config.ServerIdBytes();
         if (!computedServerID.SequenceEqual(expectedServerID))
         {
-            Log($"AVÍS: ServerID no coincideix");
+            Log("AVÍS: ServerID no coincideix");
             Log("  Esperat:  " + Convert.ToHexString(expectedServerID).ToLower());
             Log("  Rebut:    " + Convert.ToHexString(computedServerID).ToLower());
             throw new InvalidDataException("ServerID no coincideix");
@@ -229,7 +229,7 @@ public class MeshAgent : IDisposable
         var machineNameBytes = Encoding.UTF8.GetBytes(machineName);
         var meshId = _config.MeshIdBytes();
         uint platformId = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture
-            == System.Runtime.InteropServices.Architecture.Arm64 ? (uint)6 : (uint)16;
+            == System.Runtime.InteropServices.Architecture.Arm64 ? 6u : 16u;
         using var ms = new MemoryStream();
         ms.Write([0x00, 0x03]);
         WriteUInt32BE(ms, 0x00000001);
@@ -312,19 +312,15 @@ public class MeshAgent : IDisposable
             if (msgType == WebSocketMessageType.Close)
                 break;
 
-            byte[] payload = data;
             WebSocketMessageType payloadType = msgType;
 
             // Binari que realment és JSON (MeshCentral a vegades envia control messages
             // com a binari amb contingut JSON)
             if (msgType == WebSocketMessageType.Binary && data.Length > 0 && data[0] == (byte)'{')
-            {
-                payload = data;
                 payloadType = WebSocketMessageType.Text;
-            }
 
             if (payloadType == WebSocketMessageType.Text)
-                HandleJsonMessage(Encoding.UTF8.GetString(payload));
+                HandleJsonMessage(Encoding.UTF8.GetString(data));
         }
     }
 
@@ -341,11 +337,11 @@ public class MeshAgent : IDisposable
                     break;
                 case "sysinfo":
                     // Server demana info del sistema
-                    _ = System.Threading.Tasks.Task.Run(async () =>
+                    _ = Task.Run(async () =>
                     {
                         try
                         {
-                            string sysInfoPayload = AlveNex.SysInfoCollectorMac.BuildSysInfoPayload();
+                            string sysInfoPayload = SysInfoCollectorMac.BuildSysInfoPayload();
                             if (!string.IsNullOrEmpty(sysInfoPayload))
                             {
                                 var sysInfoBytes = Encoding.UTF8.GetBytes(sysInfoPayload);
@@ -431,7 +427,7 @@ public class MeshAgent : IDisposable
             }
             else
             {
-                var v = System.Environment.OSVersion.Version;
+                var v = Environment.OSVersion.Version;
                 return (v.Major == 10 && v.Build >= 22000) ? "Windows 11" : "Windows 10";
             }
         }
@@ -479,7 +475,7 @@ public class MeshAgent : IDisposable
         {
             var baseUrl = _config.MeshServer.Replace("/agent.ashx", "/");
             var wsUrl = tunnelUrl.StartsWith("*/") ? baseUrl.TrimEnd('/') + "/" + tunnelUrl[2..] : tunnelUrl;
-            using var ws = new System.Net.WebSockets.ClientWebSocket();
+            using var ws = new ClientWebSocket();
             ws.Options.RemoteCertificateValidationCallback = (_, cert, _, errors) => ValidateTunnelCertificate(cert, errors);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await ws.ConnectAsync(new Uri(wsUrl), cts.Token);
