@@ -81,7 +81,7 @@ internal sealed class FileTransferManagerMac : IDisposable
         if (direction == 0x02) { HandleOutgoingInit(d, transferId, count); return; }
         if (direction != 0x01 || count == 0) return;
 
-        var entries = new List<(string name, long size)>((int)count);
+        var entries = new List<(string name, long size)>(count);
         int off = 10;
         for (int i = 0; i < count; i++)
         {
@@ -230,7 +230,7 @@ internal sealed class FileTransferManagerMac : IDisposable
         if (status != 0)
         {
             // Esborra el fitxer parcial si no s'ha completat bé
-            try { if (System.IO.File.Exists(fi.DestPath)) System.IO.File.Delete(fi.DestPath); } catch { }
+            try { if (File.Exists(fi.DestPath)) File.Delete(fi.DestPath); } catch { }
         }
 
         // Comprova si tots els fitxers han acabat
@@ -289,9 +289,9 @@ internal sealed class FileTransferManagerMac : IDisposable
         if (entries.Count == 0) return;
         if (entries.Count > 255) entries.RemoveRange(255, entries.Count - 255);
 
-        var nameBytess = entries.Select(e => System.Text.Encoding.UTF8.GetBytes(e.name)).ToList();
+        var nameBytes = entries.Select(e => System.Text.Encoding.UTF8.GetBytes(e.name)).ToList();
         int bodySize = 2; // count + reserved
-        for (int i = 0; i < entries.Count; i++) bodySize += 2 + nameBytess[i].Length + 8;
+        for (int i = 0; i < entries.Count; i++) bodySize += 2 + nameBytes[i].Length + 8;
         int totalSize = 4 + bodySize; // outer header + body
         var frame = new byte[totalSize];
         frame[0] = 0x00; frame[1] = 0x73;
@@ -304,11 +304,11 @@ internal sealed class FileTransferManagerMac : IDisposable
         int off = 6;
         for (int i = 0; i < entries.Count; i++)
         {
-            int nl = nameBytess[i].Length;
+            int nl = nameBytes[i].Length;
             frame[off]   = (byte)((nl >> 8) & 0xFF);
             frame[off+1] = (byte)(nl & 0xFF);
             off += 2;
-            Buffer.BlockCopy(nameBytess[i], 0, frame, off, nl);
+            Buffer.BlockCopy(nameBytes[i], 0, frame, off, nl);
             off += nl;
             W64(frame, off, (ulong)entries[i].size); off += 8;
         }
@@ -321,7 +321,7 @@ internal sealed class FileTransferManagerMac : IDisposable
 
     private void HandleOutgoingInit(byte[] d, uint transferId, byte fileCount)
     {
-        var requestedNames = new List<string>((int)fileCount);
+        var requestedNames = new List<string>(fileCount);
         int off = 10;
         for (int i = 0; i < fileCount; i++)
         {
@@ -471,8 +471,7 @@ internal sealed class FileTransferManagerMac : IDisposable
                 W32(chunk, 17, (uint)read);
                 Buffer.BlockCopy(buffer, 0, chunk, CHUNK_HEADER, read);
 
-                var cmd27 = WrapCmd27(chunk);
-                await _send(cmd27, ct);
+                await _send(WrapCmd27(chunk), ct);
 
                 // SentBytes grows only after _send completes, so a chunk whose send throws is not
                 // counted in the window.
@@ -654,7 +653,7 @@ internal sealed class FileTransferManagerMac : IDisposable
         public uint                         TransferId;
         public List<string>                 Paths        = new();
         public long                         SentBytes;
-        public long[]                       AckedPerFile = System.Array.Empty<long>();
+        public long[]                       AckedPerFile = Array.Empty<long>();
         public TaskCompletionSource<bool>?  AckWaiter;
         public readonly CancellationTokenSource Cts = new();
         public readonly object              Lock    = new();
