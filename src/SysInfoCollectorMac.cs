@@ -84,15 +84,13 @@ namespace AlveNex
                         
                     if (ipAddresses.Count == 0) continue;
                     
-                    var unifiedObj = new JsonObject
+                    netifArray.Add(new JsonObject
                     {
                         ["name"] = nic.Name,
                         ["desc"] = nic.Description,
                         ["ip"]   = ipAddresses,
                         ["mac"]  = nic.GetPhysicalAddress().ToString()
-                    };
-                    
-                    netifArray.Add(unifiedObj);
+                    });
                 }
             }
             catch { }
@@ -217,8 +215,7 @@ namespace AlveNex
             // adding or reordering keys above changes the digest.
             byte[] hash = System.Security.Cryptography.SHA384.HashData(System.Text.Encoding.UTF8.GetBytes(json));
             // Lowercase hex of the 48-byte SHA-384 digest, always 96 characters.
-            string hex  = Convert.ToHexString(hash).ToLower();
-            data["hash"] = hex;
+            data["hash"] = Convert.ToHexString(hash).ToLower();
 
             return new JsonObject { 
                 ["action"] = "sysinfo", 
@@ -256,7 +253,7 @@ namespace AlveNex
             try
             {
                 var sysOut = RunCapture("system_profiler", "SPHardwareDataType -json");
-                var doc = System.Text.Json.JsonDocument.Parse(sysOut);
+                var doc = JsonDocument.Parse(sysOut);
                 
                 if (doc.RootElement.TryGetProperty("SPHardwareDataType", out var hw) && hw.GetArrayLength() > 0)
                 {
@@ -307,7 +304,7 @@ namespace AlveNex
             try
             {
                 var gpuOut = RunCapture("system_profiler", "SPDisplaysDataType -json");
-                var doc = System.Text.Json.JsonDocument.Parse(gpuOut);
+                var doc = JsonDocument.Parse(gpuOut);
                 if (doc.RootElement.TryGetProperty("SPDisplaysDataType", out var gpuArr) && gpuArr.GetArrayLength() > 0)
                 {
                     gpuName = gpuArr[0].GetString("sppci_model") ?? "";
@@ -318,7 +315,7 @@ namespace AlveNex
             try
             {
                 var storageOut = RunCapture("system_profiler", "SPStorageDataType -json");
-                var doc = System.Text.Json.JsonDocument.Parse(storageOut);
+                var doc = JsonDocument.Parse(storageOut);
                 if (doc.RootElement.TryGetProperty("SPStorageDataType", out var storageArr))
                 {
                     foreach (var st in storageArr.EnumerateArray())
