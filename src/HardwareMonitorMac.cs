@@ -251,13 +251,12 @@ public static class HardwareMonitorMac
             // In/out: the capacity of the buffer in 32-bit words on entry, the count written on
             // return.
             var count = HOST_VM_INFO64_COUNT;
-            var stats = new VmStatistics64();
             var buf = Marshal.AllocHGlobal(Marshal.SizeOf<VmStatistics64>());
             try
             {
                 if (host_statistics64(hostPort, HOST_VM_INFO64, buf, ref count) == 0)
                 {
-                    stats = Marshal.PtrToStructure<VmStatistics64>(buf);
+                    var stats = Marshal.PtrToStructure<VmStatistics64>(buf);
                     // Assumes 16 KiB pages on Arm64 and 4 KiB otherwise.
                     var pageSize = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 16384L : 4096L;
                     // Used memory counts anonymous (internal) pages plus wired pages. Example:

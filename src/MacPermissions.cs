@@ -32,7 +32,6 @@ public static class MacPermissions
     /// </summary>
     public static async Task RequestIfNeededAsync(Window owner)
     {
-        // let UI settle
         await Task.Delay(600); // let UI settle
 
         if (!CGPreflightScreenCaptureAccess())
