@@ -75,7 +75,6 @@ public class MeshAgent : IDisposable
         // The key and certificate are made once, so every reconnect presents the same device.
         if (_agentCert == null)
         {
-            _rsa?.Dispose();
             _rsa = RSA.Create(3072);
             var req = new CertificateRequest("CN=MeshAgent", _rsa, HashAlgorithmName.SHA384, RSASignaturePadding.Pkcs1);
             _agentCert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
