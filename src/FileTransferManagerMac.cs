@@ -299,7 +299,7 @@ internal sealed class FileTransferManagerMac : IDisposable
         // length field is 16 bits, so a frame over 65535 bytes goes inside a cmd 27 wrapper.
         frame[2] = (byte)((totalSize >> 8) & 0xFF);
         frame[3] = (byte)(totalSize & 0xFF);
-        frame[4] = (byte)Math.Min(entries.Count, 255);
+        frame[4] = (byte)entries.Count;
         frame[5] = 0x00; // reserved
         int off = 6;
         for (int i = 0; i < entries.Count; i++)
