@@ -55,7 +55,7 @@ public class DesktopJobsTests
             var name = Encoding.UTF8.GetBytes("hola.txt");
             server.Send("relay " + Convert.ToHexString(Command(0x6E, BE(inId, 4), [1, 1], BE((ulong)name.Length, 2), name, BE((ulong)content.Length, 8))));
             var chunk = Command(0x6F, BE(inId, 4), [0], BE(0, 8), BE((ulong)content.Length, 4), content);
-            server.Send("relay " + Convert.ToHexString([0x00, 0x1B, 0x00, 0x08, .. BE((ulong)chunk.Length, 4), .. chunk]));
+            server.Send("relay " + Convert.ToHexString(FileTransferManagerMac.WrapCmd27(chunk)));
             server.Send("relay " + Convert.ToHexString(Command(0x71, BE(inId, 4), [0, 0, 0, 0, 0, 0])));
             var landed = Path.Combine(inDir, "hola.txt");
             var sw = Stopwatch.StartNew();
